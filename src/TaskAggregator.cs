@@ -106,3 +106,113 @@ public static class TaskAggregator
         });
     }
 }
+
+/// <summary>
+/// Provides functionality for managing task execution and ensuring single-instance execution for tasks with the same identifier.
+/// </summary>
+/// <typeparam name="TOutput">The output of the task.</typeparam>
+public static class TaskAggregator<TOutput>
+{
+    /// <summary>
+    /// Executes a task using the specified task provider and returns a task that represents the execution (synchronous only).
+    /// Rethrows exceptions that occurred during the execution.
+    /// </summary>
+    /// <param name="taskProvider">The provider used to create and manage the task.</param>
+    /// <param name="taskIdentifier">The unique identifier for the task to ensure single-instance execution.</param>
+    /// <param name="taskRegistry">An immutable field used for storing tasks by their identifier.</param>
+    /// <param name="cancellationToken">A token to cancel the task execution.</param>
+    /// <returns>A <see cref="Task"/> representing the execution of the task.</returns>
+    /// <exception cref="ArgumentNullException">Thrown if <paramref name="taskProvider"/>, <paramref name="taskIdentifier"/> or <paramref name="taskRegistry"/> is null.</exception>
+    /// <exception cref="ArgumentException">Thrown if <paramref name="taskIdentifier"/> is empty.</exception>
+    public static Task<TOutput> ExecuteAsync(IProvider<Task<TOutput>> taskProvider, string taskIdentifier, ConcurrentDictionary<string, Task<TOutput>> taskRegistry, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(taskProvider);
+        ArgumentNullException.ThrowIfNull(taskIdentifier);
+        ArgumentNullException.ThrowIfNull(taskRegistry);
+        if (taskIdentifier.Length == 0)
+        {
+            throw new ArgumentException("taskIdentifier can't be empty.", nameof(taskIdentifier));
+        }
+
+        // Callers passing the same identifier get the stored continuation task and, on success,
+        // the same result, so they share one job instead of each starting their own.
+        return taskRegistry.GetOrAdd(taskIdentifier, key => taskProvider.GetValue()
+            .ContinueWith(continuationTask =>
+            {
+                // The entry is removed before the outcome is rethrown, so a failed or cancelled
+                // job is not handed to later callers, and the next call with this key starts a new
+                // job.
+                taskRegistry.TryRemove(key, out _);
+                if (continuationTask.IsFaulted)
+                {
+                    // The whole AggregateException is thrown, so awaiting callers receive it
+                    // rather than the inner exception. Exception is nullable, hence the fallback.
+                    throw continuationTask.Exception ?? throw new InvalidOperationException("Task faulted without exception.");
+                }
+                else if (continuationTask.IsCanceled)
+                {
+                    // Callers see a fresh TaskCanceledException, which carries no details from the
+                    // original cancellation.
+                    throw new TaskCanceledException();
+                }
+
+                // Reached only after the task completed without fault or cancellation, so Result
+                // returns at once without blocking.
+                return continuationTask.Result;
+            }, cancellationToken));
+    }
+
+    /// <summary>
+    /// Executes a task using the specified task provider and returns a task that represents the execution (ASYNCHRONOUS only).
+    /// Rethrows exceptions that occurred during the execution.
+    /// </summary>
+    /// <param name="asynchronousTaskProvider">The provider used to create and manage the task.</param>
+    /// <param name="taskIdentifier">The unique identifier for the task to ensure single-instance execution.</param>
+    /// <param name="taskRegistry">An immutable field used for storing tasks by their identifier.</param>
+    /// <param name="cancellationToken">A token to cancel the task execution.</param>
+    /// <returns>A <see cref="Task"/> representing the execution of the task.</returns>
+    /// <exception cref="ArgumentNullException">Thrown if <paramref name="asynchronousTaskProvider"/>, <paramref name="taskIdentifier"/> or <paramref name="taskRegistry"/> is null.</exception>
+    /// <exception cref="ArgumentException">Thrown if <paramref name="taskIdentifier"/> is empty.</exception>
+    public static Task<TOutput> ExecuteAsync(Provider.Asynchronous.IProvider<Task<TOutput>> asynchronousTaskProvider, string taskIdentifier, ConcurrentDictionary<string, Task<TOutput>> taskRegistry, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(asynchronousTaskProvider);
+        ArgumentNullException.ThrowIfNull(taskIdentifier);
+        ArgumentNullException.ThrowIfNull(taskRegistry);
+        if (taskIdentifier.Length == 0)
+        {
+            throw new ArgumentException("taskIdentifier can't be empty.", nameof(taskIdentifier));
+        }
+
+        // The async lambda returns its task at its first await, and that task is what gets stored,
+        // so other callers share it while the job is still running.
+        return taskRegistry.GetOrAdd(taskIdentifier, async key =>
+        {
+            // The token reaches only the provider; the provided task is awaited below without it.
+            var task = await asynchronousTaskProvider.GetValueAsync(cancellationToken);
+            // Any failure is held back here so that the key is released whatever the outcome.
+            try
+            {
+                await task;
+            }
+            catch
+            {
+                // The outcome is inspected below, after the registry entry is released.
+            }
+            // Removing the entry before rethrowing keeps a failed or cancelled run out of the
+            // registry for later callers.
+            taskRegistry.TryRemove(key, out _);
+
+            if (task.IsFaulted)
+            {
+                throw task.Exception ?? throw new InvalidOperationException("Task faulted without exception.");
+            }
+            else if (task.IsCanceled)
+            {
+                throw new TaskCanceledException();
+            }
+
+            // The task has already finished successfully, so Result does not block.
+            return task.Result;
+        });
+    }
+}
