@@ -29,9 +29,9 @@ public static class TaskAggregator
             throw new ArgumentException("taskIdentifier can't be empty.", nameof(taskIdentifier));
         }
 
-        // Callers passing the same identifier get the stored continuation task, so they share one
-        // job instead of each starting their own.
-        return taskRegistry.GetOrAdd(taskIdentifier, key => taskProvider.GetValue()
+        // Callers passing the same identifier wait, each with their own token, on the stored continuation
+        // task, so they share one job instead of each starting their own.
+        var registeredTask = taskRegistry.GetOrAdd(taskIdentifier, key => taskProvider.GetValue()
             .ContinueWith(continuationTask =>
             {
                 // The entry is removed before the outcome is rethrown, so a failed or cancelled
@@ -50,7 +50,13 @@ public static class TaskAggregator
                     // original cancellation.
                     throw new TaskCanceledException();
                 }
-            }, cancellationToken));
+            }));
+        if (registeredTask.IsCompleted)
+        {
+            // A job that ended before its task was stored could not release the key, so it is released here.
+            taskRegistry.TryRemove(new KeyValuePair<string, Task>(taskIdentifier, registeredTask));
+        }
+        return registeredTask.WaitAsync(cancellationToken);
     }
 
     /// <summary>
@@ -76,10 +82,11 @@ public static class TaskAggregator
 
         // The async lambda returns its task at its first await, and that task is what gets stored,
         // so other callers share it while the job is still running.
-        return taskRegistry.GetOrAdd(taskIdentifier, async key =>
+        var registeredTask = taskRegistry.GetOrAdd(taskIdentifier, async key =>
         {
-            // The token reaches only the provider; the provided task is awaited below without it.
-            var task = await asynchronousTaskProvider.GetValueAsync(cancellationToken);
+            // The token reaches only the provider; the provided task is awaited below without it. Unwrap
+            // hands on the provider's own failure or cancellation, so that it too releases the key.
+            var task = asynchronousTaskProvider.GetValueAsync(cancellationToken).Unwrap();
             // Any failure is held back here so that the key is released whatever the outcome.
             try
             {
@@ -104,6 +111,12 @@ public static class TaskAggregator
                 throw new TaskCanceledException();
             }
         });
+        if (registeredTask.IsCompleted)
+        {
+            // A job that ended before its task was stored could not release the key, so it is released here.
+            taskRegistry.TryRemove(new KeyValuePair<string, Task>(taskIdentifier, registeredTask));
+        }
+        return registeredTask;
     }
 }
 
@@ -134,9 +147,9 @@ public static class TaskAggregator<TOutput>
             throw new ArgumentException("taskIdentifier can't be empty.", nameof(taskIdentifier));
         }
 
-        // Callers passing the same identifier get the stored continuation task and, on success,
-        // the same result, so they share one job instead of each starting their own.
-        return taskRegistry.GetOrAdd(taskIdentifier, key => taskProvider.GetValue()
+        // Callers passing the same identifier wait, each with their own token, on the stored continuation
+        // task and, on success, get the same result, so they share one job instead of each starting their own.
+        var registeredTask = taskRegistry.GetOrAdd(taskIdentifier, key => taskProvider.GetValue()
             .ContinueWith(continuationTask =>
             {
                 // The entry is removed before the outcome is rethrown, so a failed or cancelled
@@ -159,7 +172,13 @@ public static class TaskAggregator<TOutput>
                 // Reached only after the task completed without fault or cancellation, so Result
                 // returns at once without blocking.
                 return continuationTask.Result;
-            }, cancellationToken));
+            }));
+        if (registeredTask.IsCompleted)
+        {
+            // A job that ended before its task was stored could not release the key, so it is released here.
+            taskRegistry.TryRemove(new KeyValuePair<string, Task<TOutput>>(taskIdentifier, registeredTask));
+        }
+        return registeredTask.WaitAsync(cancellationToken);
     }
 
     /// <summary>
@@ -185,10 +204,11 @@ public static class TaskAggregator<TOutput>
 
         // The async lambda returns its task at its first await, and that task is what gets stored,
         // so other callers share it while the job is still running.
-        return taskRegistry.GetOrAdd(taskIdentifier, async key =>
+        var registeredTask = taskRegistry.GetOrAdd(taskIdentifier, async key =>
         {
-            // The token reaches only the provider; the provided task is awaited below without it.
-            var task = await asynchronousTaskProvider.GetValueAsync(cancellationToken);
+            // The token reaches only the provider; the provided task is awaited below without it. Unwrap
+            // hands on the provider's own failure or cancellation, so that it too releases the key.
+            var task = asynchronousTaskProvider.GetValueAsync(cancellationToken).Unwrap();
             // Any failure is held back here so that the key is released whatever the outcome.
             try
             {
@@ -214,5 +234,11 @@ public static class TaskAggregator<TOutput>
             // The task has already finished successfully, so Result does not block.
             return task.Result;
         });
+        if (registeredTask.IsCompleted)
+        {
+            // A job that ended before its task was stored could not release the key, so it is released here.
+            taskRegistry.TryRemove(new KeyValuePair<string, Task<TOutput>>(taskIdentifier, registeredTask));
+        }
+        return registeredTask;
     }
 }
